@@ -96,7 +96,7 @@ namespace JalreRio
             // With chunked framing any Content-Length is ignored, so the size is unknown and no
             // percentage is reported.
             var usesChunkedFraming = response.Headers.TransferEncodingChunked == true;
-            var expectedBytes = usesChunkedFraming ? (long?)null : response.Content.Headers.ContentLength;
+            var expectedBytes = usesChunkedFraming ? null : response.Content.Headers.ContentLength;
             if (response.StatusCode != HttpStatusCode.OK || response.Content.Headers.ContentRange != null)
                 throw new IOException("The server did not return a full file response.");
 
